@@ -807,7 +807,7 @@ namespace Lorrato.RepoNoiseSuppression
 
                 // Before index 0 the previous block's tail is used; past the end the last sample
                 // repeats.
-                float y0 = GetSampleClamped(input48k, input48kLength, idx - 1, _downHist2);
+                float y0 = GetSampleClamped(input48k, input48kLength, idx - 1, _downHist3);
                 float y1 = GetSampleClamped(input48k, input48kLength, idx, _downHist3);
                 float y2 = GetSampleClamped(input48k, input48kLength, idx + 1, input48k[input48kLength - 1]);
                 float y3 = GetSampleClamped(input48k, input48kLength, idx + 2, input48k[input48kLength - 1]);

@@ -96,6 +96,20 @@ namespace Lorrato.RepoNoiseSuppression.Tests
         }
 
         [Fact]
+        public void NinetySixKilohertz_InterpolatesAcrossBlockEdges_FromThePreviousBlocksLastSample()
+        {
+            using var engine = new RnnoiseDspEngine();
+            float[] output = ProcessInBlocks(engine, NoisyBursts(96000, 96000), 1920, 96000);
+
+            // Even outputs are the 48 kHz samples; an odd one is the Catmull-Rom midpoint of its four neighbours.
+            for (int start = 3840; start < output.Length; start += 1920)
+            {
+                float midpoint = (-output[start - 2] + 9 * output[start] + 9 * output[start + 2] - output[start + 4]) / 16f;
+                Assert.Equal(midpoint, output[start + 1], 1e-5f);
+            }
+        }
+
+        [Fact]
         public void FormatChange_ResetsStreamState()
         {
             float[] first = NoisyBursts(9600, 48000);
