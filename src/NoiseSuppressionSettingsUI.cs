@@ -224,8 +224,8 @@ namespace Lorrato.RepoNoiseSuppression
             // is a 10 ms frame (480 / 48000).
             GUILayout.Label(NoiseSuppressionLocalization.FormatDetails(
                 ja, 
-                snap.SampleRate > 0 ? snap.SampleRate : 48000, 
-                snap.LastFrameSampleCount > 0 ? snap.LastFrameSampleCount : 480, 
+                snap.SampleRate > 0 ? snap.SampleRate : RnnoiseDspEngine.RnnoiseSampleRate, 
+                snap.LastFrameSampleCount > 0 ? snap.LastFrameSampleCount : RnnoiseDspEngine.RnnoiseFrameSize, 
                 snap.AverageProcessTimeMs, 
                 snap.TotalFramesProcessed, 
                 mgr?.IsWebRtcNsBypassed ?? false), _smallStyle);

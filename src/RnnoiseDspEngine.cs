@@ -546,7 +546,7 @@ namespace Lorrato.RepoNoiseSuppression
                 if (input > 2.0f) input = 2.0f;
                 else if (input < -2.0f) input = -2.0f;
 
-                _workRnnIn[i] = input * 32768.0f;
+                _workRnnIn[i] = input * Int16Scale;
 
                 // Transposed direct form II biquad with b = {1, -2, 1} and a = {1, -1.99599,
                 // 0.996}. The b coefficients sum to 0, giving zero gain at DC.
@@ -646,9 +646,9 @@ namespace Lorrato.RepoNoiseSuppression
             float fromWet = _prevEffectiveWet;
             // Per-sample linear ramps from the previous frame's targets, so mix and gain never
             // step at a frame boundary.
-            float dWet = (dryMix - fromWet) * (1.0f / 480.0f);
+            float dWet = (dryMix - fromWet) * (1.0f / RnnoiseFrameSize);
             float fromPostGain = _prevPostGain;
-            float dGain = (targetPostGain - fromPostGain) * (1.0f / 480.0f);
+            float dGain = (targetPostGain - fromPostGain) * (1.0f / RnnoiseFrameSize);
 
             // 6. Combine wet/dry mix with delayed Dry
             for (int i = 0; i < RnnoiseFrameSize; i++)
