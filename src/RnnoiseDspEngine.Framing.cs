@@ -30,7 +30,7 @@ namespace Lorrato.RepoNoiseSuppression
                 }
                 _inFifoCount += count;
 
-                fixed (float* frame = _workSubFiltered)
+                fixed (float* frame = _workFrame)
                 {
                     while (_inFifoCount >= RnnoiseFrameSize)
                     {

@@ -41,7 +41,7 @@ namespace Lorrato.RepoNoiseSuppression
         private readonly object _stateLock = new object();
 
         // Per-frame work buffers
-        private readonly float[] _workSubFiltered = new float[RnnoiseFrameSize];
+        private readonly float[] _workFrame = new float[RnnoiseFrameSize];
         /// <summary>
         /// Holds the high-passed input. Only the dry path is filtered; RNNoise gets the unfiltered
         /// input.
@@ -614,29 +614,29 @@ namespace Lorrato.RepoNoiseSuppression
             _telemetryVad = vadProbability;
             _telemetrySpeechEnv = _speechEnvelope;
 
-            // 5. Calculate physical target wet levels (Sheared wet blend to preserve speech structure)
+            // 5. Calculate physical target dry/wet levels (Sheared blend to preserve speech structure)
             float strength = Math.Max(0f, Math.Min(1f, strengthPct * 0.01f));
             float speechFactor = _speechEnvelope;
 
-            // System A: Sheared Wet.
-            float targetEffectiveWetSheared;
+            // Sheared dry level.
+            float targetEffectiveDrySheared;
             // The two branches meet at strength 0.5 (both give 0.5). At 0.85 the upper branch
             // gives 2 × 0.15² = 0.045.
             if (strength <= 0.5f)
             {
-                targetEffectiveWetSheared = 1.0f - strength;
+                targetEffectiveDrySheared = 1.0f - strength;
             }
             else
             {
-                targetEffectiveWetSheared = 2.0f * (1.0f - strength) * (1.0f - strength);
+                targetEffectiveDrySheared = 2.0f * (1.0f - strength) * (1.0f - strength);
             }
 
-            float noiseFloorWet = (1.0f - strength) * (1.0f - strength) * 0.18f;
-            float targetEffectiveWet = noiseFloorWet + (targetEffectiveWetSheared - noiseFloorWet) * speechFactor;
-            // Despite its name, dryMix is the weight on the RNNoise output in the loop below, and
-            // the delayed dry gets 1 - dryMix. At strength 0.85: silence gives 0.996 RNNoise, full
-            // speech gives 0.955.
-            float dryMix = 1.0f - targetEffectiveWet;
+            float noiseFloorDry = (1.0f - strength) * (1.0f - strength) * 0.18f;
+            float targetEffectiveDry = noiseFloorDry + (targetEffectiveDrySheared - noiseFloorDry) * speechFactor;
+            // wetMix is the weight on the RNNoise output in the loop below, and the delayed dry
+            // gets 1 - wetMix. At strength 0.85: silence gives 0.996 RNNoise, full speech gives
+            // 0.955.
+            float wetMix = 1.0f - targetEffectiveDry;
 
             // Post-gain (Gain FX main control)
             float noiseFloorGain = (preserveVoice) ? (1.0f - 0.9f * strength) : (1.0f - 0.97f * strength);
@@ -646,7 +646,7 @@ namespace Lorrato.RepoNoiseSuppression
             float fromWet = _prevEffectiveWet;
             // Per-sample linear ramps from the previous frame's targets, so mix and gain never
             // step at a frame boundary.
-            float dWet = (dryMix - fromWet) * (1.0f / RnnoiseFrameSize);
+            float dWet = (wetMix - fromWet) * (1.0f / RnnoiseFrameSize);
             float fromPostGain = _prevPostGain;
             float dGain = (targetPostGain - fromPostGain) * (1.0f / RnnoiseFrameSize);
 
@@ -668,7 +668,7 @@ namespace Lorrato.RepoNoiseSuppression
                 frame480[i] = SoftLimit(mixedSample);
             }
 
-            _prevEffectiveWet = dryMix;
+            _prevEffectiveWet = wetMix;
             _prevPostGain = targetPostGain;
             Interlocked.Increment(ref _totalFramesProcessed);
         }
