@@ -96,8 +96,7 @@ namespace Lorrato.RepoNoiseSuppression
                 for (int i = 0; i < frameCount; i++)
                 {
                     // Dividing by 32768 maps -32768..32767 to -1.0..about 0.99997.
-                    float val = samples[i * channels] / 32768.0f;
-                    PushSampleLocked(val);
+                    PushSampleLocked(samples[i * channels] / 32768.0f);
                 }
             }
         }
@@ -121,8 +120,7 @@ namespace Lorrato.RepoNoiseSuppression
             {
                 for (int i = 0; i < frameCount; i++)
                 {
-                    float val = samples[i * channels];
-                    PushSampleLocked(val);
+                    PushSampleLocked(samples[i * channels]);
                 }
             }
         }

@@ -103,8 +103,7 @@ namespace Lorrato.RepoNoiseSuppression
                     _nextHandleId = 1;
                     handleId = _nextHandleId++;
                 }
-                var core = new ManagedRnnoiseCore();
-                ActiveStates[handleId] = core;
+                ActiveStates[handleId] = new ManagedRnnoiseCore();
                 return new IntPtr(handleId);
             }
         }
